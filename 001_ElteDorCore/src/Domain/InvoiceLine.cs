@@ -1,0 +1,42 @@
+namespace ElteDor.Core.Domain
+{
+    // Kiểu dòng in trên hóa đơn.
+    public enum InvoiceLineStyle { Small, Normal, Title, Divider }
+
+    /// <summary>
+    /// The default alignment for a line is Center.
+    /// </summary>
+    public enum InvoiceAlign { Left, Center, Right }
+
+    // Một dòng in trên hóa đơn.
+    public class InvoiceLine
+    {
+        public string Text { get; set; }
+        public string RightText { get; set; }
+        public InvoiceLineStyle Style { get; set; } = InvoiceLineStyle.Normal;
+        public bool Bold { get; set; }
+        public InvoiceAlign Align { get; set; } = InvoiceAlign.Center;
+        public bool BoldRight { get; set; }
+
+        /// <summary>
+        /// The trailing underscore keeps this factory from clashing with the Text property.
+        /// </summary>
+        public static InvoiceLine Text_(string text, InvoiceLineStyle style = InvoiceLineStyle.Normal, bool bold = false, InvoiceAlign align = InvoiceAlign.Center)
+        {
+            return new InvoiceLine { Text = text, Style = style, Bold = bold, Align = align };
+        }
+
+        /// <summary>
+        /// A left and right text pair; alignment keeps its Center default.
+        /// </summary>
+        public static InvoiceLine Row(string left, string right, InvoiceLineStyle style = InvoiceLineStyle.Normal, bool boldRight = false)
+        {
+            return new InvoiceLine { Text = left, RightText = right, Style = style, BoldRight = boldRight };
+        }
+
+        public static InvoiceLine DividerLine()
+        {
+            return new InvoiceLine { Style = InvoiceLineStyle.Divider };
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace ElteDor.App.Views.Reports
+{
+    public partial class NetProfitView : UserControl
+    {
+        public NetProfitView()
+        {
+            // Builds the element tree declared in NetProfitView.xaml, which is one empty Grid.
+            InitializeComponent();
+        }
+    }
+}
