@@ -1,13 +1,5 @@
 namespace ElteDor.Core.Domain
 {
-    // Kiểu dòng in trên hóa đơn.
-    public enum InvoiceLineStyle { Small, Normal, Title, Divider }
-
-    /// <summary>
-    /// The default alignment for a line is Center.
-    /// </summary>
-    public enum InvoiceAlign { Left, Center, Right }
-
     // Một dòng in trên hóa đơn.
     public class InvoiceLine
     {

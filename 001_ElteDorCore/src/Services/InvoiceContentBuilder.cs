@@ -44,7 +44,7 @@ namespace ElteDor.Core.Services
             lines.Add(InvoiceLine.Text_("HÓA ĐƠN BÁN HÀNG", InvoiceLineStyle.Header, bold: true, align: InvoiceAlign.Center));
             lines.Add(InvoiceLine.Text_($"Số HĐ: {invoice.InvoiceNo} · Mã đơn: {invoice.SaleCode}", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
             lines.Add(InvoiceLine.Row("Thời gian:", invoice.SoldAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)));
-            lines.Add(InvoiceLine.Row("Người bán:", string.IsNullOrEmpty(invoice.SellerName) ? "—" : invoice.SellerName!, rightBold: true));
+            lines.Add(InvoiceLine.Row("Người bán:", string.IsNullOrEmpty(invoice.SellerName) ? "—" : invoice.SellerName!, boldRight: true));
             lines.Add(InvoiceLine.DividerLine());
 
             // The customer block appears only when the sale has a customer. Walk-in sales skip it
@@ -52,7 +52,7 @@ namespace ElteDor.Core.Services
             if (invoice.Customer is { } customer)
             {
                 lines.Add(InvoiceLine.Text_("KHÁCH HÀNG", InvoiceLineStyle.Small, bold: true, align: InvoiceAlign.Left));
-                lines.Add(InvoiceLine.Row("Tên:", customer.Name, rightBold: true));
+                lines.Add(InvoiceLine.Row("Tên:", customer.Name, boldRight: true));
                 lines.Add(InvoiceLine.Row("Điện thoại:", customer.Phone));
                 if (!string.IsNullOrEmpty(customer.Code))
                     lines.Add(InvoiceLine.Row("Mã KH:", customer.Code));
@@ -71,7 +71,7 @@ namespace ElteDor.Core.Services
                     lines.Add(InvoiceLine.Text_($"IMEI {item.Imei}", InvoiceLineStyle.Small, align: InvoiceAlign.Left));
                 // For example, a quantity of 2 at 1500000 prints as "2 x 1,500,000" on the left
                 // and "3,000,000đ" on the right.
-                lines.Add(InvoiceLine.Row($"{item.Qty} x {FormatMoney(item.SalePrice, withSuffix: false)}", FormatMoney(item.LineTotal), rightBold: true));
+                lines.Add(InvoiceLine.Row($"{item.Qty} x {FormatMoney(item.SalePrice, withSuffix: false)}", FormatMoney(item.LineTotal), boldRight: true));
                 lines.Add(InvoiceLine.DividerLine());
             }
 
@@ -80,10 +80,10 @@ namespace ElteDor.Core.Services
             if (invoice.DiscountAmount > 0)
                 lines.Add(InvoiceLine.Row("Giảm giá", "-" + FormatMoney(invoice.DiscountAmount)));
             lines.Add(InvoiceLine.DividerLine());
-            lines.Add(InvoiceLine.Row("TỔNG THU", FormatMoney(invoice.Total), InvoiceLineStyle.Header, rightBold: true));
+            lines.Add(InvoiceLine.Row("TỔNG THU", FormatMoney(invoice.Total), InvoiceLineStyle.Header, boldRight: true));
             lines.Add(InvoiceLine.DividerLine());
 
-            lines.Add(InvoiceLine.Row("Hình thức TT:", BuildPaymentMethodsText(invoice.PaymentMethods), rightBold: true));
+            lines.Add(InvoiceLine.Row("Hình thức TT:", BuildPaymentMethodsText(invoice.PaymentMethods), boldRight: true));
             lines.Add(InvoiceLine.DividerLine());
 
             // Shop-configured policy text takes the place of the default warranty line. Blank

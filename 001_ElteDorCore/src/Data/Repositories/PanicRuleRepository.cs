@@ -24,7 +24,7 @@ namespace ElteDor.Core.Data.Repositories
         {
             // Reads every rule as one page, since the page size is int.MaxValue, sorted by
             // keyword. Whether the base class clamps that size is not shown here.
-            return ListPaginated(pageIndex: 1, pageSize: int.MaxValue, whereClause: null, parameters: null, orderBy: "keyword ASC");
+            return ListPaginated(page: 1, pageSize: int.MaxValue, whereClause: null, parameters: null, orderBy: "keyword ASC");
         }
 
         public long Insert(PanicRule rule)
