@@ -606,7 +606,7 @@ namespace ElteDor.Core.Services
             else if (p.Type == "part")
             {
                 // Clamped at 0. The earlier stock check means this normally never goes negative.
-                var newQty = Math.Max(0, p.Quantity - r.Qty);
+                var newQty = Math.Max(0, (ReadProductQuantity(connection, transaction, p.Id) ?? 0) - r.Qty);
                 UpdateProductQuantity(connection, transaction, p.Id, newQty, now);
             }
         }
@@ -677,6 +677,7 @@ namespace ElteDor.Core.Services
                 ConditionStatus = snapshot?.ConditionStatus,
                 SpecNote = snapshot?.SpecNote,
                 Imei = item.ImeiSnapshot,
+                ModelGeneration = snapshot?.ModelGeneration,
                 CostPrice = item.CostPriceSnapshot,
                 SalePrice = snapshot?.SalePrice,
                 SupplierId = snapshot?.SupplierId,
