@@ -69,6 +69,27 @@ namespace ElteDor.Core.Data.Repositories
             }
         }
 
+        /// <summary>
+        /// Deletes the seller and keeps its sales: their seller_id is cleared first, in the same
+        /// transaction, so the foreign key does not block the delete.
+        /// </summary>
+        public void DeleteKeepingSales(long sellerId)
+        {
+            using (var connection = ConnectionFactory.OpenConnection())
+            using (var transaction = connection.BeginTransaction())
+            {
+                using (var command = connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    command.CommandText = "UPDATE sales SET seller_id = NULL WHERE seller_id = @sellerId; DELETE FROM sellers WHERE id = @sellerId;";
+                    command.Parameters.AddWithValue("@sellerId", sellerId);
+                    command.ExecuteNonQuery();
+                }
+
+                transaction.Commit();
+            }
+        }
+
         protected override Seller MapRow(SQLiteDataReader reader)
         {
             return new Seller

@@ -74,6 +74,24 @@ namespace ElteDor.Core.Data.Repositories
             return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
+        /// <summary>
+        /// Deletes the supplier and keeps its products: their supplier_id is cleared first, in the
+        /// same transaction, so the foreign key does not block the delete.
+        /// </summary>
+        public void DeleteKeepingProducts(long supplierId)
+        {
+            using var connection = ConnectionFactory.OpenConnection();
+            using var transaction = connection.BeginTransaction();
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.Transaction = transaction;
+                cmd.CommandText = "UPDATE products SET supplier_id = NULL WHERE supplier_id = @supplierId; DELETE FROM suppliers WHERE id = @supplierId;";
+                cmd.Parameters.AddWithValue("@supplierId", supplierId);
+                cmd.ExecuteNonQuery();
+            }
+            transaction.Commit();
+        }
+
         protected override Supplier MapRow(SQLiteDataReader reader)
         {
             return new Supplier
