@@ -227,7 +227,7 @@ namespace ElteDor.App.ViewModels
                 return;
             }
 
-            LicenseOrderPollResult poll = await _licenseService.PollOrderStatusAsync(_orderToken);
+            LicenseOrderStatusResult poll = await _licenseService.PollOrderStatusAsync(_orderToken);
             // Any status other than Paid leaves the timer running, so the order is polled again on
             // the next tick.
             if (poll.Kind == LicenseOrderStatusKind.Paid)
