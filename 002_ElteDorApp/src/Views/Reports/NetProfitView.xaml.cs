@@ -6,7 +6,7 @@ namespace ElteDor.App.Views.Reports
     {
         public NetProfitView()
         {
-            // Builds the element tree declared in NetProfitView.xaml, which is one empty Grid.
+            // Builds the element tree declared in NetProfitView.xaml.
             InitializeComponent();
         }
     }
