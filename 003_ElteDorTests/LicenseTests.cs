@@ -13,18 +13,6 @@ namespace ElteDor.Tests
 {
     public class LicenseTests
     {
-        // The public key AppServices.Initialize uses.
-        private const string PublicKeyPem =
-            "-----BEGIN PUBLIC KEY-----\n" +
-            "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAz8aHEHsdO+sycEf8ONY1\n" +
-            "y8cBwEBjVVs7CyP/yyu5cwmNumlTARaaJcJp69zn5wJE9bQjOQk/dRtr4cRNz8rW\n" +
-            "frY3g3/C7ApZ1hJFrUzhDZVtRCrk7/hbXByqB+0LRTA2ERxP6YMA7rbORuF+Ypax\n" +
-            "uTRpw+01zJTOes3hw2lzulGETjydTeL6SlO3Oy0VzvVt8nl0HQXo/ZoMz7LSBher\n" +
-            "q9FQAm5lJoQPatG+Of4WzC93KCC5EUoinDpp+JpPxuKbtLM2MgKD60NTFJ5w4FbK\n" +
-            "Tek9RXzogAuEKrCufYd+mJLPDpmiJ6vvKgblsB2Sq3CEyknOvjj/QPoe4VfIYlsr\n" +
-            "ZQIDAQAB\n" +
-            "-----END PUBLIC KEY-----";
-
         /// <summary>Answers every request with the same JSON body and counts the requests.</summary>
         private sealed class FixedAnswerHandler : HttpMessageHandler
         {
@@ -48,7 +36,7 @@ namespace ElteDor.Tests
             var repository = new LicenseRepository(db.Factory);
             LicenseService Service(FixedAnswerHandler handler) => new LicenseService(
                 new LicenseApiClient(handler), repository,
-                new LicenseSignatureVerifier(Pkcs1PublicKeyParser.ParseSubjectPublicKeyInfoPem(PublicKeyPem), null),
+                new LicenseSignatureVerifier(Pkcs1PublicKeyParser.ParseSubjectPublicKeyInfoPem(LicenseConstants.PublicKeyPem), null),
                 new DeviceIdProvider(devicePath));
 
             var refusing = new FixedAnswerHandler("{\"valid\":false,\"error\":\"invalid_key\"}");
