@@ -39,8 +39,10 @@ namespace ElteDor.Tests
             using var db = new TestDatabase();
             var repository = new CustomerRepository(db.Factory);
             var customers = new CustomerService(repository);
-            customers.Create(new Customer { Name = "Nguyễn Văn A", Phone = "0912345678", Address = "Hà Nội" });
-            customers.Create(new Customer { Name = "Lê Văn B", Phone = "0987654321" });
+            // Export lists newest first; the older customer B (id 2) comes second, so a fresh import
+            // creates A as id 1 before B's row looks up id 2.
+            customers.Create(new Customer { Name = "Nguyễn Văn A", Phone = "0912345678", Address = "Hà Nội", CreatedAt = new System.DateTime(2024, 2, 1) });
+            customers.Create(new Customer { Name = "Lê Văn B", Phone = "0987654321", CreatedAt = new System.DateTime(2024, 1, 1) });
             var excel = new CustomerExcelService(customers, repository);
             var file = excel.Export("manager");
 
