@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ElteDor.Core.Data.Repositories;
 using ElteDor.Core.Domain;
 using ElteDor.Core.Services;
@@ -22,8 +23,9 @@ namespace ElteDor.Tests
             long part = products.CreateFromStockIn(new Product { Type = "part", Name = "Cáp sạc", CostPrice = 50_000m, Quantity = 3 }).Product.Id;
             products.CreateFromStockIn(new Product { Type = "phone", Name = "iPhone 12", CostPrice = 5_000_000m, SupplierId = supplier });
             new SalesService(db.Factory).CreateSale(new SaleRequest { SellerId = seller, CustomerId = customer, Lines = { new SaleLineInput { ProductId = part, SalePrice = 90_000m } } });
-            new NetProfitService(db.Factory, new ExpensesRepository(db.Factory), new DailyExpenseRepository(db.Factory))
-                .SaveExpenses("manager", new MonthlyExpenses { Month = "2024-03", Rent = 1m });
+            var netProfit = new NetProfitService(db.Factory, new ExpensesRepository(db.Factory), new DailyExpenseRepository(db.Factory));
+            netProfit.SaveExpenses("manager", new MonthlyExpenses { Month = "2024-03", Rent = 1m });
+            netProfit.SaveDailyExpenses("manager", "2024-03", new Dictionary<int, decimal> { [5] = 150_000m });
 
             var wipe = new DataWipeService(db.Factory);
             Assert.Throws<ArgumentException>(() => wipe.WipeAllData("manager", "xóa toàn bộ dữ liệu"));
@@ -32,7 +34,7 @@ namespace ElteDor.Tests
 
             wipe.WipeAllData("manager", DataWipeService.RequiredConfirmationPhrase);
 
-            foreach (var table in new[] { "sale_items", "sales", "products", "sellers", "suppliers", "customers", "expenses_monthly", "warranty_settings", "license", "activity_log", "settings", "users" })
+            foreach (var table in new[] { "sale_items", "sales", "products", "sellers", "suppliers", "customers", "expenses_monthly", "expenses_daily", "warranty_settings", "license", "activity_log", "settings", "users" })
                 Assert.True(RowCount(db, table) == 0, table);
             Assert.False(auth.HasAnyUser());
         }

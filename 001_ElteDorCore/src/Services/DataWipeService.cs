@@ -25,6 +25,7 @@ namespace ElteDor.Core.Services
             "suppliers",
             "customers",
             "expenses_monthly",
+            "expenses_daily",
             "warranty_settings",
             "license",
             "activity_log",
