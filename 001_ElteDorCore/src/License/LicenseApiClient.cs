@@ -27,8 +27,8 @@ namespace ElteDor.Core.License
             _httpClient = handler != null ? new HttpClient(handler) : new HttpClient();
             // The trailing slash matters: relative paths like "api/activate" are resolved against
             // the base, and without the slash the last segment "license" would be replaced instead
-            // of appended to.
-            _httpClient.BaseAddress = new Uri("https://licensing.example/license/");
+            // of appended to. ELTEDOR_LICENSE_URL, when set, points the client at another server.
+            _httpClient.BaseAddress = new Uri(Environment.GetEnvironmentVariable("ELTEDOR_LICENSE_URL") ?? LicenseConstants.BaseUrl);
             // HttpClient reports a timeout as TaskCanceledException, which PostAsync and GetAsync
             // turn into HttpError = true.
             _httpClient.Timeout = TimeSpan.FromSeconds(15);
