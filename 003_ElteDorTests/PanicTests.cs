@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ElteDor.Core.Data.Repositories;
 using ElteDor.Core.Domain;
 using ElteDor.Core.Services;
@@ -29,6 +30,26 @@ namespace ElteDor.Tests
             var match = Assert.Single(result.Matches);
             Assert.Equal("Cảm biến áp suất", match.Rule.HardwareCause);
             Assert.Contains("prs0", match.MatchedText);
+        }
+
+        [Fact]
+        public void DatesAreReadFromEveryLogFormOrLeftEmpty()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                // A day-first culture must not swap the day and month of an ISO date.
+                CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+                Assert.Equal(new DateTime(2024, 3, 5, 10, 20, 30), PanicLogParser.Parse("{\"product\":\"iPhone12,1\",\"date\":\"2024-03-05T10:20:30\"}").OccurredAt);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            // Milliseconds since the epoch are beyond the seconds range: the date stays empty.
+            Assert.Null(PanicLogParser.Parse("{\"product\":\"iPhone12,1\",\"timestamp\":1710064800000}").OccurredAt);
+            Assert.Equal(new DateTime(2024, 3, 10, 10, 0, 0), PanicLogParser.Parse("Date/Time: 2024-03-10 10:00:00\nHardware Model: iPhone12,1").OccurredAt);
         }
 
         [Fact]

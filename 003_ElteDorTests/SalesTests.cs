@@ -52,6 +52,7 @@ namespace ElteDor.Tests
             Assert.Equal(3, _productRepository.GetById(part.Id).Quantity);
 
             Assert.Throws<ExceedsStockException>(() => Sell(null, null, Line(part, 4)));
+            Assert.Throws<ExceedsStockException>(() => Sell(null, null, Line(part, 2), Line(part, 2)));
             Assert.Equal(3, _productRepository.GetById(part.Id).Quantity);
         }
 

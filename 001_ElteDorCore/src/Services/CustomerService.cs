@@ -16,7 +16,7 @@ namespace ElteDor.Core.Services
         /// Exactly ten ASCII-style digits with no spaces, dashes or leading plus sign. "0912345678"
         /// passes, "+84912345678" and "091 234 5678" fail.
         /// </summary>
-        private static readonly Regex PhonePattern = new(@"^\d{10}$", RegexOptions.Compiled);
+        private static readonly Regex PhonePattern = new(@"^[0-9]{10}$", RegexOptions.Compiled);
 
         private readonly CustomerRepository _repository;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElteDor.Core.Domain;
 
@@ -27,6 +28,11 @@ namespace ElteDor.Core.Services
         private static readonly string[] TerminationReasonKeys = { "terminationreason", "termination_reason" };
         private static readonly string[] RelatedProcessKeys = { "procname", "processname", "process", "triggeredbythread" };
         private static readonly string[] DateKeys = { "date", "timestamp", "capturetime", "datetime" };
+        /// <summary>
+        /// Date-like strings stay strings, so FindDate parses their own text and not a date token
+        /// re-rendered in the current culture.
+        /// </summary>
+        private static readonly JsonSerializerSettings KeepDatesAsText = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
         private static readonly Dictionary<string, string[]> TextLabelMap = new Dictionary<string, string[]>
         {
@@ -134,13 +140,14 @@ namespace ElteDor.Core.Services
             }
 
             // Falls back to a number of Unix seconds; fractional seconds are truncated by the cast
-            // to long.
+            // to long, and a number outside the supported seconds range leaves the date empty.
             if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
             {
                 return parsed;
             }
 
-            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var unix))
+            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var unix)
+                && unix >= DateTimeOffset.MinValue.ToUnixTimeSeconds() && unix <= DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             {
                 return DateTimeOffset.FromUnixTimeSeconds((long)unix).LocalDateTime;
             }
@@ -228,7 +235,7 @@ namespace ElteDor.Core.Services
                     // The captured text is still JSON-escaped; wrapping it and parsing turns
                     // sequences like \n or \" into real characters. If that fails, the raw escaped
                     // text is returned.
-                    var rehydrated = JToken.Parse($@"{{""v"":""{quotedMatch.Groups[1].Value}""}}") as JObject;
+                    var rehydrated = JsonConvert.DeserializeObject<JToken>($@"{{""v"":""{quotedMatch.Groups[1].Value}""}}", KeepDatesAsText) as JObject;
                     return rehydrated?["v"]?.ToString();
                 }
                 catch
@@ -259,9 +266,9 @@ namespace ElteDor.Core.Services
                     continue;
                 }
 
-                var normalizedLabel = Normalize(match.Groups[1].Value.Replace(" ", ""));
-                // Spaces are removed before mapping, so "Hardware Model" matches "hardwaremodel".
-                // A "/" stays in, so "Date/Time" matches no key.
+                var normalizedLabel = Normalize(match.Groups[1].Value.Replace(" ", "").Replace("/", ""));
+                // Spaces and "/" are removed before mapping, so "Hardware Model" matches
+                // "hardwaremodel" and "Date/Time" matches "datetime".
                 var canonicalKey = TextLabelMap.FirstOrDefault(kvp => kvp.Value.Contains(normalizedLabel)).Key;
                 if (canonicalKey == null)
                 {
@@ -404,7 +411,7 @@ namespace ElteDor.Core.Services
                         var raw = content.Substring(objectStart, i - objectStart + 1);
                         try
                         {
-                            if (JToken.Parse(raw) is JObject parsed)
+                            if (JsonConvert.DeserializeObject<JToken>(raw, KeepDatesAsText) is JObject parsed)
                             {
                                 results.Add(parsed);
                             }

@@ -26,7 +26,7 @@ namespace ElteDor.Core.Services
         /// A non-empty IMEI must be exactly 15 ASCII-range digits. Empty IMEIs are not checked at
         /// all.
         /// </summary>
-        private static readonly Regex ImeiPattern = new Regex(@"^\d{15}$", RegexOptions.Compiled);
+        private static readonly Regex ImeiPattern = new Regex(@"^[0-9]{15}$", RegexOptions.Compiled);
         private const int PageSize = 20;
         /// <summary>
         /// LEFT JOINs keep sales that have no seller or customer. The search filter refers to
@@ -59,7 +59,8 @@ namespace ElteDor.Core.Services
                 {
                     // All lines are resolved and validated before any row is written. A bad line
                     // then throws before stock changes and the rollback has nothing partial to
-                    // undo.
+                    // undo. Lines of one part that together exceed its stock throw while stock is
+                    // written, and the rollback undoes what was written.
                     var resolved = new List<ResolvedLine>();
                     decimal subtotal = 0m;
                     foreach (var line in request.Lines)
@@ -605,8 +606,11 @@ namespace ElteDor.Core.Services
                 DeleteProduct(connection, transaction, p.Id);
             else if (p.Type == "part")
             {
-                // Clamped at 0. The earlier stock check means this normally never goes negative.
-                var newQty = Math.Max(0, (ReadProductQuantity(connection, transaction, p.Id) ?? 0) - r.Qty);
+                // Checked again against the stock as it stands now, so several lines of the same
+                // part cannot together take more units than exist. Clamped at 0.
+                var stock = ReadProductQuantity(connection, transaction, p.Id) ?? 0;
+                if (r.Qty > stock) throw new ExceedsStockException(p.Name, stock, p.Id);
+                var newQty = Math.Max(0, stock - r.Qty);
                 UpdateProductQuantity(connection, transaction, p.Id, newQty, now);
             }
         }
@@ -630,9 +634,11 @@ namespace ElteDor.Core.Services
                 {
                     var extra = r.Qty - r.OldQty;
                     var stock = ReadProductQuantity(connection, transaction, pid);
-                    // If the part's product row is gone, no stock is adjusted.
+                    // If the part's product row is gone, no stock is adjusted. Another line of
+                    // the same part may already have taken the stock the increase needs.
                     if (stock != null)
                     {
+                        if (extra > stock.Value) throw new ExceedsStockException(old.NameSnapshot, stock.Value, pid);
                         var newQty = Math.Max(0, stock.Value - extra);
                         UpdateProductQuantity(connection, transaction, pid, newQty, now);
                     }
@@ -678,6 +684,7 @@ namespace ElteDor.Core.Services
                 SpecNote = snapshot?.SpecNote,
                 Imei = item.ImeiSnapshot,
                 ModelGeneration = snapshot?.ModelGeneration,
+                ServiceKind = snapshot?.ServiceKind,
                 CostPrice = item.CostPriceSnapshot,
                 SalePrice = snapshot?.SalePrice,
                 SupplierId = snapshot?.SupplierId,
