@@ -115,11 +115,10 @@ public class PosViewModel : ObservableObject
         SelectedCustomer is null ? "Khách lẻ" : $"{SelectedCustomer.Name} ({SelectedCustomer.Phone}) — {SelectedCustomer.Code}";
     public bool HasCustomer => SelectedCustomer != null;
     /// <summary>
-    /// Takes the first character after trimming; a name of only spaces still passes the
-    /// IsNullOrEmpty check and reaches Substring on an empty string.
+    /// Takes the first character after trimming; a blank name or one of only spaces gives "?".
     /// </summary>
     public string SelectedCustomerInitial =>
-        !string.IsNullOrEmpty(SelectedCustomer?.Name) ? SelectedCustomer!.Name.Trim().Substring(0, 1).ToUpperInvariant() : "?";
+        !string.IsNullOrWhiteSpace(SelectedCustomer?.Name) ? SelectedCustomer!.Name.Trim().Substring(0, 1).ToUpperInvariant() : "?";
     public ObservableCollection<Customer> CustomerSearchResults { get; }
     /// <summary>
     /// Staff who are not managers never see customer search as active, whatever they type.

@@ -205,7 +205,7 @@ namespace ElteDor.App.ViewModels
 
         protected override List<Sale> LoadPage(int page, int pageSize, string search)
         {
-            return _salesService.ListPaginated(page, 20, search, PeriodFilter, PaymentFilter, DateFrom, DateTo, SellerIdFilter, TypeFilter);
+            return _salesService.ListPaginated(page, pageSize, search, PeriodFilter, PaymentFilter, DateFrom, DateTo, SellerIdFilter, TypeFilter);
         }
 
         protected override int LoadCount(string search)

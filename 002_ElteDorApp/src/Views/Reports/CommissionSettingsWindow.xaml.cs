@@ -58,10 +58,10 @@ namespace ElteDor.App.Views.Reports
 
         /// <summary>
         /// Accepts zero but rejects negatives and non-numbers; with invariant culture "0.05" parses
-        /// to 0.05 and "0,05" to 5.
+        /// to 0.05, and "0,05" is rejected rather than read with "," as a thousands separator.
         /// </summary>
         private static bool TryParseDecimal(string text, out decimal value) =>
-            decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value) && value >= 0;
+            decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) && value >= 0;
 
         private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
     }
