@@ -26,7 +26,7 @@ public static class CodeGenerator
             var code = prefix + number.ToString(new string('0', digitCount));
             if (!codeExists(code)) return code;
         }
-        // Thrown once 20 draws all collide, which is likely when most codes in the range are
+        // Thrown once MaxAttempts draws all collide, which is likely when most codes in the range are
         // taken.
         throw new InvalidOperationException($"Không sinh được mã duy nhất với tiền tố '{prefix}' sau {MaxAttempts} lần thử.");
     }

@@ -230,8 +230,7 @@ namespace ElteDor.Core.Services
 
         private string GenerateSku(string prefix)
         {
-            // A new Random per call is seeded from the clock, so calls in quick succession can
-            // yield the same sequence; the existence check is what separates them.
+            // The existence check is what keeps the SKU unique.
             var random = new Random();
             string candidate = null;
             for (int attempt = 0; attempt < 20; attempt++)
@@ -291,9 +290,9 @@ namespace ElteDor.Core.Services
                         from = new DateTime(today.Year, today.Month, 1);
                         break;
                     case "last_month":
-                        var firstNow = new DateTime(today.Year, today.Month, 1);
-                        from = firstNow.AddMonths(-1);
-                        to = firstNow;
+                        var firstDayThisMonth = new DateTime(today.Year, today.Month, 1);
+                        from = firstDayThisMonth.AddMonths(-1);
+                        to = firstDayThisMonth;
                         break;
                     case "quarter":
                         // Rounds the month down to the first month of its quarter, e.g. May (5)
@@ -302,8 +301,8 @@ namespace ElteDor.Core.Services
                         from = new DateTime(today.Year, q, 1);
                         break;
                     case "last_quarter":
-                        var q2 = today.Month - (today.Month - 1) % 3;
-                        var firstCurrentQuarter = new DateTime(today.Year, q2, 1);
+                        var thisQuarterStartMonth = today.Month - (today.Month - 1) % 3;
+                        var firstCurrentQuarter = new DateTime(today.Year, thisQuarterStartMonth, 1);
                         // For January to March this goes back into the previous year's October,
                         // because AddMonths crosses the year.
                         from = firstCurrentQuarter.AddMonths(-3);

@@ -229,8 +229,7 @@ namespace ElteDor.Core.Services
                     }
 
                     // All old item rows are deleted and every line is rewritten, so item ids
-                    // change on each edit. The restore loop above must run first, because it reads
-                    // from the oldItems already loaded.
+                    // change on each edit.
                     DeleteSaleItems(connection, transaction, saleId);
 
                     foreach (var r in resolved)
@@ -275,7 +274,7 @@ namespace ElteDor.Core.Services
         /// page is 1-based. For example, page 3 with pageSize 20 gives OFFSET 40. Page 0 or lower
         /// gives a negative offset.
         /// </summary>
-        public List<Sale> ListPaginated(int page, int pageSize = 20, string? search = null,
+        public List<Sale> ListPaginated(int page, int pageSize = PageSize, string? search = null,
             string? period = null, string? paymentMethod = null,
             string? dateFrom = null, string? dateTo = null, long? sellerId = null, string? type = null)
         {
@@ -545,7 +544,7 @@ namespace ElteDor.Core.Services
                 if (qty > oldItem.Qty)
                 {
                     var extra = qty - oldItem.Qty;
-                    var stock = oldItem.ProductIdSnapshot == null ? (int?)null
+                    var stock = oldItem.ProductIdSnapshot == null ? null
                         : ReadProductQuantity(connection, transaction, oldItem.ProductIdSnapshot.Value);
                     // A part whose product row was deleted cannot grow. The exception then reports
                     // stock 0.
@@ -672,7 +671,7 @@ namespace ElteDor.Core.Services
             if (string.IsNullOrEmpty(item.ProductSnapshotJson)) return;
             // The snapshot supplies descriptive fields. Name, IMEI and cost come from the sale
             // item's own columns, so edits made to the item are what come back.
-            var snapshot = Newtonsoft.Json.JsonConvert.DeserializeObject<Product>(item.ProductSnapshotJson);
+            var snapshot = JsonConvert.DeserializeObject<Product>(item.ProductSnapshotJson);
             var p = new Product
             {
                 Sku = snapshot?.Sku ?? item.NameSnapshot,
@@ -718,7 +717,7 @@ namespace ElteDor.Core.Services
         /// </summary>
         private static string BuildProductSnapshotJson(Product p)
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(p);
+            return JsonConvert.SerializeObject(p);
         }
 
         // ========================================================================
