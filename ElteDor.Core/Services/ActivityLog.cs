@@ -33,7 +33,7 @@ public static class ActivityLog
             command.CommandText = @"INSERT INTO activity_log (user_id, user_name, action, module, message, created_at)
 VALUES (@userId, @userName, @action, @module, @message, @createdAt);";
             command.Parameters.AddWithValue("@userId", (object?)ActivityContext.CurrentUserId ?? DBNull.Value);
-            command.Parameters.AddWithValue("@userName", (object?)ActivityContext.CurrentUserName ?? "Không xác định");
+            command.Parameters.AddWithValue("@userName", ActivityContext.CurrentUserName ?? "Không xác định");
             command.Parameters.AddWithValue("@action", action);
             command.Parameters.AddWithValue("@module", module);
             command.Parameters.AddWithValue("@message", message);

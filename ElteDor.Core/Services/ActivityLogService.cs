@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using ElteDor.Core.Data;
 using ElteDor.Core.Domain;
-using SQLite = System.Data.SQLite;
 
 namespace ElteDor.Core.Services;
 

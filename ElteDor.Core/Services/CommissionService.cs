@@ -4,7 +4,6 @@ using ElteDor.Core.Data;
 using ElteDor.Core.Data.Repositories;
 using ElteDor.Core.Domain;
 using Newtonsoft.Json;
-using SQLite = System.Data.SQLite;
 using System.Linq;
 
 namespace ElteDor.Core.Services;
@@ -16,7 +15,6 @@ namespace ElteDor.Core.Services;
 public class CommissionService
 {
     private const string SettingsKey = "commission_settings";
-    private const string DateFormat = "yyyy-MM-dd HH:mm:ss";
 
     private readonly SqliteConnectionFactory _connectionFactory;
     private readonly SettingsRepository _settingsRepository;
@@ -61,8 +59,8 @@ public class CommissionService
     {
         PermissionService.RequireManager(role);
         var settings = GetSettings();
-        // Loads every seller in one page, including names for rows whose seller has since been
-        // deleted or renamed.
+        // Loads every seller in one page, so each seller id in the month's sales finds its
+        // current name and base salary.
         var sellers = _sellerRepository.ListPaginated(1, int.MaxValue, null, null, "id DESC");
         var sellerNames = sellers.ToDictionary(s => s.Id, s => s.Name);
         var sellerBaseSalaries = sellers.ToDictionary(s => s.Id, s => s.BaseSalary);
@@ -81,7 +79,7 @@ WHERE s.status != 'cancelled'
         while (reader.Read())
         {
             // A null seller_id is grouped under id 0 as "unknown seller".
-            var sellerId = (long?)(reader["seller_id"] == DBNull.Value ? null : Convert.ToInt64(reader["seller_id"])) ?? 0;
+            var sellerId = reader["seller_id"] == DBNull.Value ? 0L : Convert.ToInt64(reader["seller_id"]);
             // A seller row appears once any sale line exists, even if every line lands in None.
             if (!rows.TryGetValue(sellerId, out var row))
             {

@@ -88,10 +88,10 @@ namespace ElteDor.Core.Services
 
             // Shop-configured policy text takes the place of the default warranty line. Blank
             // lines in it are dropped, and CRLF, CR and LF are all treated as line breaks.
-            var warrantyNoticeLeft = invoice.WarrantyPolicyText?.Trim();
-            if (!string.IsNullOrEmpty(warrantyNoticeLeft))
+            var policyText = invoice.WarrantyPolicyText?.Trim();
+            if (!string.IsNullOrEmpty(policyText))
             {
-                foreach (var policyLine in warrantyNoticeLeft.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None))
+                foreach (var policyLine in policyText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None))
                 {
                     if (string.IsNullOrWhiteSpace(policyLine))
                         continue;

@@ -18,8 +18,7 @@ namespace ElteDor.Core.Services
     public static class PanicImageOcrService
     {
         /// <summary>
-        /// Version 10 here is what the process reports, so an unmanifested app may see a lower
-        /// major version and refuse OCR even on a newer Windows.
+        /// Windows.Media.Ocr needs Windows 10 or later.
         /// </summary>
         public static bool IsSupported => Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 10;
 
@@ -138,7 +137,7 @@ namespace ElteDor.Core.Services
                 // The offset keeps mid-gray fixed: with contrast 1.35 the offset is -0.175, so 0.5
                 // maps to 0.5, 0.8 to 0.905 and 0.2 to 0.095.
                 float offset = (1 - contrast) / 2;
-                var binarizeMatrix = new ColorMatrix(
+                var contrastMatrix = new ColorMatrix(
                     new[]
                     {
                         new[] { contrast, 0, 0, 0, 0 },
@@ -148,7 +147,7 @@ namespace ElteDor.Core.Services
                         new[] { offset, offset, offset, 0f, 1 },
                     });
                 using var attributes = new ImageAttributes();
-                attributes.SetColorMatrix(binarizeMatrix);
+                attributes.SetColorMatrix(contrastMatrix);
                 gPrepared.DrawImage(
                     scaled,
                     new Rectangle(0, 0, newWidth, newHeight),

@@ -246,8 +246,8 @@ namespace ElteDor.Core.Services
 
             // The fallback has no end anchor, so it captures everything to the end of the content,
             // which can span many lines.
-            var idx = Regex.Match(content, @"""(?:" + escapedKeys + @")""\s*:?\s*""(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            return idx.Success ? idx.Groups[1].Value.Trim() : null;
+            var unterminatedMatch = Regex.Match(content, @"""(?:" + escapedKeys + @")""\s*:?\s*""(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return unterminatedMatch.Success ? unterminatedMatch.Groups[1].Value.Trim() : null;
         }
 
         private static PanicParseResult ParseAsPlainText(string content)
@@ -429,11 +429,5 @@ namespace ElteDor.Core.Services
 
             return results;
         }
-    }
-
-    internal static class DictionaryExtensions
-    {
-        public static string GetValueOrDefault(this Dictionary<string, string> dict, string key) =>
-            dict.TryGetValue(key, out var value) ? value : null;
     }
 }

@@ -59,25 +59,7 @@ namespace ElteDor.Core.Services
             // equal-length arrays.
             var computedHash = pbkdf2.GetBytes(expectedHash.Length);
 
-            return FixedTimeEquals(computedHash, expectedHash);
-        }
-
-        private static bool FixedTimeEquals(byte[] a, byte[] b)
-        {
-            if (a.Length != b.Length)
-            {
-                return false;
-            }
-
-            // Checks every byte without exiting early, so the time taken does not depend on where
-            // the first difference is.
-            int diff = 0;
-            for (int i = 0; i < a.Length; i++)
-            {
-                diff |= a[i] ^ b[i];
-            }
-
-            return diff == 0;
+            return CryptographicOperations.FixedTimeEquals(computedHash, expectedHash);
         }
     }
 }
