@@ -6,8 +6,8 @@ namespace ElteDor.Core.Domain;
 public static class ProductType
 {
     /// <summary>
-    /// These values are lowercase strings that other code compares against exactly, so changing a
-    /// literal here changes what every check against it matches.
+    /// These values are the lowercase strings stored in the database, and code compares against
+    /// them exactly.
     /// </summary>
     public const string Phone = "phone";
     public const string Part = "part";

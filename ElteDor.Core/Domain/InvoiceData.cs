@@ -45,7 +45,7 @@ namespace ElteDor.Core.Domain
         public string WarrantyPolicyText { get; set; }
 
         // Thời hạn bảo hành.
-        public int WarrantyMonthsNew { get; set; }
+        public int WarrantyValueNew { get; set; }
 
         // Đơn vị bảo hành.
         public string WarrantyUnitNew { get; set; } = "month";

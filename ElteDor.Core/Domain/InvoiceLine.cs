@@ -10,10 +10,7 @@ namespace ElteDor.Core.Domain
         public InvoiceAlign Align { get; set; } = InvoiceAlign.Center;
         public bool BoldRight { get; set; }
 
-        /// <summary>
-        /// The trailing underscore keeps this factory from clashing with the Text property.
-        /// </summary>
-        public static InvoiceLine Text_(string text, InvoiceLineStyle style = InvoiceLineStyle.Normal, bool bold = false, InvoiceAlign align = InvoiceAlign.Center)
+        public static InvoiceLine TextLine(string text, InvoiceLineStyle style = InvoiceLineStyle.Normal, bool bold = false, InvoiceAlign align = InvoiceAlign.Center)
         {
             return new InvoiceLine { Text = text, Style = style, Bold = bold, Align = align };
         }

@@ -26,9 +26,9 @@ namespace ElteDor.Core.Services
             var lines = new List<InvoiceLine>();
             var store = invoice.Store;
 
-            lines.Add(InvoiceLine.Text_(store.Name, InvoiceLineStyle.Title, bold: true, align: InvoiceAlign.Center));
+            lines.Add(InvoiceLine.TextLine(store.Name, InvoiceLineStyle.Title, bold: true, align: InvoiceAlign.Center));
             if (!string.IsNullOrEmpty(store.Address))
-                lines.Add(InvoiceLine.Text_(store.Address, InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
+                lines.Add(InvoiceLine.TextLine(store.Address, InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
 
             var storeExtras = new List<string>();
             if (!string.IsNullOrEmpty(store.Phone)) storeExtras.Add($"ĐT: {store.Phone}");
@@ -36,13 +36,13 @@ namespace ElteDor.Core.Services
             // Phone and tax code share one line, joined by " · ". If both are empty, the line is
             // left out.
             if (storeExtras.Count > 0)
-                lines.Add(InvoiceLine.Text_(string.Join(" · ", storeExtras), InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
+                lines.Add(InvoiceLine.TextLine(string.Join(" · ", storeExtras), InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
             if (!string.IsNullOrEmpty(store.Website))
-                lines.Add(InvoiceLine.Text_(store.Website!, InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
+                lines.Add(InvoiceLine.TextLine(store.Website!, InvoiceLineStyle.Normal, align: InvoiceAlign.Center));
 
             lines.Add(InvoiceLine.DividerLine());
-            lines.Add(InvoiceLine.Text_("HÓA ĐƠN BÁN HÀNG", InvoiceLineStyle.Header, bold: true, align: InvoiceAlign.Center));
-            lines.Add(InvoiceLine.Text_($"Số HĐ: {invoice.InvoiceNo} · Mã đơn: {invoice.SaleCode}", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
+            lines.Add(InvoiceLine.TextLine("HÓA ĐƠN BÁN HÀNG", InvoiceLineStyle.Header, bold: true, align: InvoiceAlign.Center));
+            lines.Add(InvoiceLine.TextLine($"Số HĐ: {invoice.InvoiceNo} · Mã đơn: {invoice.SaleCode}", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
             lines.Add(InvoiceLine.Row("Thời gian:", invoice.SoldAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)));
             lines.Add(InvoiceLine.Row("Người bán:", string.IsNullOrEmpty(invoice.SellerName) ? "—" : invoice.SellerName!, boldRight: true));
             lines.Add(InvoiceLine.DividerLine());
@@ -51,7 +51,7 @@ namespace ElteDor.Core.Services
             // entirely.
             if (invoice.Customer is { } customer)
             {
-                lines.Add(InvoiceLine.Text_("KHÁCH HÀNG", InvoiceLineStyle.Small, bold: true, align: InvoiceAlign.Left));
+                lines.Add(InvoiceLine.TextLine("KHÁCH HÀNG", InvoiceLineStyle.Small, bold: true, align: InvoiceAlign.Left));
                 lines.Add(InvoiceLine.Row("Tên:", customer.Name, boldRight: true));
                 lines.Add(InvoiceLine.Row("Điện thoại:", customer.Phone));
                 if (!string.IsNullOrEmpty(customer.Code))
@@ -66,9 +66,9 @@ namespace ElteDor.Core.Services
 
             foreach (var item in invoice.Items)
             {
-                lines.Add(InvoiceLine.Text_(item.Name, InvoiceLineStyle.Normal, bold: true, align: InvoiceAlign.Left));
+                lines.Add(InvoiceLine.TextLine(item.Name, InvoiceLineStyle.Normal, bold: true, align: InvoiceAlign.Left));
                 if (!string.IsNullOrEmpty(item.Imei))
-                    lines.Add(InvoiceLine.Text_($"IMEI {item.Imei}", InvoiceLineStyle.Small, align: InvoiceAlign.Left));
+                    lines.Add(InvoiceLine.TextLine($"IMEI {item.Imei}", InvoiceLineStyle.Small, align: InvoiceAlign.Left));
                 // For example, a quantity of 2 at 1500000 prints as "2 x 1,500,000" on the left
                 // and "3,000,000đ" on the right.
                 lines.Add(InvoiceLine.Row($"{item.Qty} x {FormatMoney(item.SalePrice, withSuffix: false)}", FormatMoney(item.LineTotal), boldRight: true));
@@ -95,19 +95,19 @@ namespace ElteDor.Core.Services
                 {
                     if (string.IsNullOrWhiteSpace(policyLine))
                         continue;
-                    lines.Add(InvoiceLine.Text_(policyLine, InvoiceLineStyle.Small, align: InvoiceAlign.Center));
+                    lines.Add(InvoiceLine.TextLine(policyLine, InvoiceLineStyle.Small, align: InvoiceAlign.Center));
                 }
             }
             else
             {
                 // Any unit other than "day", including null, prints as months.
                 var unitNew = invoice.WarrantyUnitNew == "day" ? "ngày" : "tháng";
-                lines.Add(InvoiceLine.Text_($"Bảo hành máy mới {invoice.WarrantyMonthsNew} {unitNew} · Vui lòng giữ hóa đơn để bảo hành.", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
+                lines.Add(InvoiceLine.TextLine($"Bảo hành máy mới {invoice.WarrantyValueNew} {unitNew} · Vui lòng giữ hóa đơn để bảo hành.", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
             }
 
             lines.Add(InvoiceLine.DividerLine());
-            lines.Add(InvoiceLine.Text_("XIN CẢM ƠN QUÝ KHÁCH!", InvoiceLineStyle.Normal, bold: true, align: InvoiceAlign.Center));
-            lines.Add(InvoiceLine.Text_("Hẹn gặp lại quý khách", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
+            lines.Add(InvoiceLine.TextLine("XIN CẢM ƠN QUÝ KHÁCH!", InvoiceLineStyle.Normal, bold: true, align: InvoiceAlign.Center));
+            lines.Add(InvoiceLine.TextLine("Hẹn gặp lại quý khách", InvoiceLineStyle.Small, align: InvoiceAlign.Center));
 
             return lines;
         }

@@ -73,7 +73,7 @@ namespace ElteDor.Core.Services
                 DiscountAmount = sale.DiscountAmount,
                 Total = sale.Total,
                 WarrantyPolicyText = warrantyPolicyText,
-                WarrantyMonthsNew = warrantyNew.Value,
+                WarrantyValueNew = warrantyNew.Value,
                 WarrantyUnitNew = warrantyNew.Unit,
             };
 

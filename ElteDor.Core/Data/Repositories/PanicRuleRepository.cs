@@ -23,7 +23,7 @@ namespace ElteDor.Core.Data.Repositories
         public List<PanicRule> ListAll()
         {
             // Reads every rule as one page, since the page size is int.MaxValue, sorted by
-            // keyword. Whether the base class clamps that size is not shown here.
+            // keyword.
             return ListPaginated(page: 1, pageSize: int.MaxValue, whereClause: null, parameters: null, orderBy: "keyword ASC");
         }
 

@@ -38,8 +38,7 @@ namespace ElteDor.Core.Data.Repositories
 
             // Unlike the sensor code insert, the new id is returned but not written back into
             // supplier.Id.
-            long newId = Convert.ToInt64(cmd.ExecuteScalar());
-            return newId;
+            return Convert.ToInt64(cmd.ExecuteScalar());
         }
 
         /// <summary>

@@ -41,8 +41,7 @@ namespace ElteDor.Core.Data.Repositories
             cmd.Parameters.AddWithValue("@isActive", user.IsActive ? 1 : 0);
             cmd.Parameters.AddWithValue("@createdAt", user.CreatedAt.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture));
 
-            long newId = Convert.ToInt64(cmd.ExecuteScalar());
-            return newId;
+            return Convert.ToInt64(cmd.ExecuteScalar());
         }
 
         /// <summary>
