@@ -9,7 +9,7 @@ namespace ElteDor.Tests
     public class ActivityLogTests
     {
         [Fact]
-        public void EntriesRecordedByJobsAreListedFilteredAndPaged()
+        public void EntriesRecordedByServicesAreListedFilteredAndPaged()
         {
             using var db = new TestDatabase();
             var products = new ProductService(new ProductRepository(db.Factory));

@@ -40,12 +40,12 @@ namespace ElteDor.Tests
             var products = new ProductService(repository);
             var phone = TestProducts.Phone(products);
             var part = TestProducts.Part(products, 2);
-            var ring = TestProducts.Part(products, 1, "Ốp lưng");
+            var phoneCase = TestProducts.Part(products, 1, "Ốp lưng");
 
-            Assert.Equal(new[] { part.Id, ring.Id }, products.ListPaginated("manager", 1, 20, typeFilter: "part").Select(p => p.Id).OrderBy(id => id));
+            Assert.Equal(new[] { part.Id, phoneCase.Id }, products.ListPaginated("manager", 1, 20, typeFilter: "part").Select(p => p.Id).OrderBy(id => id));
             Assert.Equal(9200000m, products.GetInventoryStats("manager", "iPhone").TotalInventoryValue);
 
-            products.UpdateFromInventory("manager", new Product { Id = ring.Id, Type = "part", Name = "Ốp lưng trong", CostPrice = 50000m, Quantity = 0 });
+            products.UpdateFromInventory("manager", new Product { Id = phoneCase.Id, Type = "part", Name = "Ốp lưng trong", CostPrice = 50000m, Quantity = 0 });
             products.Delete("manager", phone.Id);
 
             var stats = products.GetInventoryStats("manager");
