@@ -3,7 +3,7 @@ using ElteDor.Core.Domain;
 
 namespace ElteDor.App.ViewModels
 {
-    /// <summary> 1 dong gio hang tren ban POS (mm_unified_pos.jsx setCart). </summary>
+    /// <summary> 1 dong gio hang tren ban POS. </summary>
     public class CartLineViewModel : ObservableObject
     {
         /// <summary>
@@ -105,7 +105,7 @@ namespace ElteDor.App.ViewModels
             return System.Math.Max(0, n);
         }
 
-        /// <summary> SRS 5.4.12: ban duoi gia von (IMEI) / duoi gia mua (hang khong IMEI) - khong chan. </summary>
+        /// <summary> Ban duoi gia von (IMEI) / duoi gia mua (hang khong IMEI) - khong chan. </summary>
         public bool IsBelowCost => CostPriceOverride.HasValue && SalePrice > 0 && SalePrice < CostPriceOverride.Value;
     }
 }

@@ -7,7 +7,7 @@ using ElteDor.Core.Services;
 namespace ElteDor.App.ViewModels
 {
     /// <summary>
-    /// Shell chinh, cac nut menu chay theo quyen (FR-M-04 / NFR-S-03).
+    /// Shell chinh, cac nut menu chay theo quyen.
     /// </summary>
     public class MainViewModel : ObservableObject
     {
@@ -70,9 +70,8 @@ namespace ElteDor.App.ViewModels
         public RelayCommand CloseCommand { get; }
 
         /// <summary>
-        /// Module chua lam xong chi hien thi ten + ghi chu lo trinh.
-        /// Module da lam tra ViewModel that, View do nhan DataContext
-        /// (xem MainWindow.xaml).
+        /// Moi khoa menu tra ViewModel cua man hinh do, View do nhan DataContext
+        /// (xem MainWindow.xaml); khoa la tra PlaceholderViewModel.
         /// </summary>
         private object CreateScreenViewModel(string menuKey)
         {

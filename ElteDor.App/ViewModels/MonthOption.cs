@@ -1,6 +1,6 @@
 namespace ElteDor.App.ViewModels
 {
-    /// <summary> Muc trong combobox chon thang (ba-cao.jsx YM_OPTIONS). </summary>
+    /// <summary> Muc trong combobox chon thang. </summary>
     public class MonthOption
     {
         /// <summary>

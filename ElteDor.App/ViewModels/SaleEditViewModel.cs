@@ -16,7 +16,7 @@ namespace ElteDor.App.ViewModels
     public class SaleEditViewModel : ObservableObject
     {
         /// <summary>
-        /// Every service call in this view passes the role, so list contents and permitted edits
+        /// Customer search and the sale update pass the role, so list contents and permitted edits
         /// follow the role given at construction.
         /// </summary>
         private readonly ProductService _productService;
