@@ -38,7 +38,7 @@ namespace ElteDor.App.ViewModels
         {
             // Text that does not parse is ignored silently; nothing is saved and no error is
             // shown.
-            if (decimal.TryParse(BaseSalaryText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
+            if (decimal.TryParse(BaseSalaryText, NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
             {
                 _parent.SaveBaseSalary(Row.SellerId, v);
             }

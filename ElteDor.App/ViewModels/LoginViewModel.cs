@@ -68,7 +68,7 @@ namespace ElteDor.App.ViewModels
                 if (IsFirstRun)
                 {
                     // The 6-character minimum is checked only when the first account is created.
-                    if (password.Length < 6)
+                    if (password.Length < AuthService.MinPasswordLength)
                     {
                         ErrorMessage = "Mật khẩu phải có ít nhất 6 ký tự.";
                         return;

@@ -86,8 +86,8 @@ namespace ElteDor.App.ViewModels
             private set
             {
                 SetProperty(ref _grossProfit, value);
-                // NetProfit is computed from GrossProfit, so it has to be raised by hand; the
-                // generated setter does not know about it.
+                // NetProfit is computed from GrossProfit, so it has to be raised by hand;
+                // SetProperty only raises GrossProfit.
                 OnPropertyChanged(nameof(NetProfit));
             }
         }
@@ -273,6 +273,6 @@ namespace ElteDor.App.ViewModels
         /// and a "." decimal point; a "," decimal separator does not give the intended value.
         /// </summary>
         private static decimal ParseDecimal(string text) =>
-            decimal.TryParse(text, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : 0m;
+            decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : 0m;
     }
 }

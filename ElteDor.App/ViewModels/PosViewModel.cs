@@ -170,11 +170,11 @@ public class PosViewModel : ObservableObject
         {
             // Invariant culture means "1,000.5" reads as one thousand point five, whatever the
             // machine's locale is.
-            decimal dv = decimal.TryParse(DiscountValueText, System.Globalization.NumberStyles.Number,
+            decimal discountValue = decimal.TryParse(DiscountValueText, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0m;
             // An empty discount type is passed as null so the calculator sees no discount type,
             // which is how ResetCart clears it.
-            return PricingCalculator.ComputeDiscount(Subtotal, string.IsNullOrEmpty(DiscountType) ? null : DiscountType, dv);
+            return PricingCalculator.ComputeDiscount(Subtotal, string.IsNullOrEmpty(DiscountType) ? null : DiscountType, discountValue);
         }
     }
     public decimal GrandTotal => PricingCalculator.ComputeGrandTotal(Subtotal, DiscountAmount);
@@ -291,7 +291,7 @@ public class PosViewModel : ObservableObject
         if (methods.Count == 0) methods.Add("cash");
 
         // Parsed the same way as DiscountAmount, so the value sent matches the discount on screen.
-        decimal dv = decimal.TryParse(DiscountValueText, System.Globalization.NumberStyles.Number,
+        decimal discountValue = decimal.TryParse(DiscountValueText, System.Globalization.NumberStyles.Number,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0m;
 
         var req = new SaleRequest
@@ -301,7 +301,7 @@ public class PosViewModel : ObservableObject
             PaymentMethods = methods,
             Note = Note,
             DiscountType = string.IsNullOrEmpty(DiscountType) ? null : DiscountType,
-            DiscountValue = dv,
+            DiscountValue = discountValue,
             Lines = Cart.Select(l => new SaleLineInput
             {
                 ProductId = l.Product.Id,

@@ -63,7 +63,7 @@ public class ProductSearchResultViewModel
     public string BadgeText => Product.Type switch { "phone" => "Điện thoại", "service" => "Dịch vụ", _ => "Phụ kiện" };
 
     /// <summary>Dòng phụ: phone -> IMEI; phần kia -> mô tả/thông số nguyên gốc, không cắt bớt.</summary>
-    public string Line2 => Product.Type == "phone" ? $"IMEI {Product.Imei} · {Product.SpecNote}" : $"{BadgeText} · {Product.SpecNote}";
+    public string MetaLine => Product.Type == "phone" ? $"IMEI {Product.Imei} · {Product.SpecNote}" : $"{BadgeText} · {Product.SpecNote}";
 
     /// <summary>
     /// A missing sale price shows as 0đ.

@@ -104,7 +104,7 @@ public class ReportsViewModel : ObservableObject
         Summary = _reportsService.Query(_role, BuildFilters());
         Chart.Clear();
         // Tỷ lệ chiều cao so với điểm cao nhất; quy đổi sang pixel ở XAML.
-        decimal maxHeight = Summary.Chart.Count > 0 ? Summary.Chart.Max(p => Math.Max(p.Revenue, p.Profit)) : 0;
+        decimal maxValue = Summary.Chart.Count > 0 ? Summary.Chart.Max(p => Math.Max(p.Revenue, p.Profit)) : 0;
         foreach (var point in Summary.Chart)
         {
             Chart.Add(new ChartBarViewModel
@@ -112,8 +112,8 @@ public class ReportsViewModel : ObservableObject
                 Date = point.Date,
                 Revenue = point.Revenue,
                 Profit = point.Profit,
-                RevenueHeightRatio = maxHeight > 0 ? (double)(point.Revenue / maxHeight) : 0,
-                ProfitHeightRatio = maxHeight > 0 ? (double)(point.Profit / maxHeight) : 0
+                RevenueHeightRatio = maxValue > 0 ? (double)(point.Revenue / maxValue) : 0,
+                ProfitHeightRatio = maxValue > 0 ? (double)(point.Profit / maxValue) : 0
             });
         }
     }

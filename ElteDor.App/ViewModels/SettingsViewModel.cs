@@ -62,7 +62,7 @@ namespace ElteDor.App.ViewModels
             // case and diacritics; the same text is passed on to the wipe service.
             WipeAllDataCommand = new RelayCommand(
                 WipeAllData,
-                () => WipeConfirmationText == "XÓA TOÀN BỘ DỮ LIỆU");
+                () => WipeConfirmationText == RequiredWipeConfirmationPhrase);
 
             LoadStoreInfo();
             LoadWarrantyPolicy();
@@ -298,8 +298,8 @@ namespace ElteDor.App.ViewModels
             };
         }
 
-        // §7.4 — xóa toàn bộ dữ liệu (yêu cầu gõ đúng cụm từ xác nhận).
-        public string RequiredWipeConfirmationPhrase => "XÓA TOÀN BỘ DỮ LIỆU";
+        // Xóa toàn bộ dữ liệu (yêu cầu gõ đúng cụm từ xác nhận).
+        public string RequiredWipeConfirmationPhrase => DataWipeService.RequiredConfirmationPhrase;
 
         public string? WipeConfirmationText
         {

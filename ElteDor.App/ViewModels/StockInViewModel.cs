@@ -36,7 +36,7 @@ namespace ElteDor.App.ViewModels
         private string? _errorMessage;
         private string? _successMessage;
 
-        // --- Thêm số lượng vào linh kiện đã có (F&T7.2) ---
+        // --- Thêm số lượng vào linh kiện đã có ---
         private string? _partSearchText;
         private Product? _selectedExistingPart;
 
@@ -73,7 +73,7 @@ namespace ElteDor.App.ViewModels
                     OnPropertyChanged(nameof(IsPart));
                     OnPropertyChanged(nameof(IsService));
                     OnPropertyChanged(nameof(CodePlaceholder));
-                    OnPropertyChanged(nameof(ShowPartCreateForm));
+                    OnPropertyChanged(nameof(ShowPartSearch));
                     // Đổi loại sản phẩm là bỏ linh kiện đã chọn ở chế độ tìm (nếu có) — hai chế độ
                     // này dùng chung vị trí form nhưng loại sản phẩm phải khớp với linh kiện đã chọn.
                     if (!IsPart) SelectExistingPart(null);
@@ -148,7 +148,7 @@ namespace ElteDor.App.ViewModels
                     OnPropertyChanged(nameof(HasSelectedExistingPart));
                     OnPropertyChanged(nameof(ExistingPartInfoLabel));
                     OnPropertyChanged(nameof(PartSearchHasNoResults));
-                    OnPropertyChanged(nameof(ShowPartCreateForm));
+                    OnPropertyChanged(nameof(ShowPartSearch));
                 }
             }
         }
@@ -156,11 +156,11 @@ namespace ElteDor.App.ViewModels
         public bool HasSelectedExistingPart => SelectedExistingPart != null;
 
         /// <summary>
-        /// Đang ở loại linh kiện nhưng chưa chọn linh kiện sẵn trong kho để nhập thêm — lúc đó
-        /// giao diện ẩn toàn bộ phần tạo mới (tên, thông số kỹ thuật, giá) đi, vì nếu vẫn để cho
-        /// admin nhập lẫn vào, intent "tạo mới" và "nhập thêm" bị pha lẫn dẫn đến dễ nhầm lẫn.
+        /// Đang ở loại linh kiện và chưa chọn linh kiện sẵn trong kho — lúc đó giao diện hiện phần
+        /// tìm linh kiện có sẵn để nhập thêm. Khi đã chọn, phần tạo mới (tên, thông số kỹ thuật, giá)
+        /// bị ẩn, để intent "tạo mới" và "nhập thêm" không bị pha lẫn dẫn đến dễ nhầm lẫn.
         /// </summary>
-        public bool ShowPartCreateForm => IsPart && !HasSelectedExistingPart;
+        public bool ShowPartSearch => IsPart && !HasSelectedExistingPart;
 
         public string? ExistingPartInfoLabel => SelectedExistingPart == null
             ? null

@@ -39,7 +39,7 @@ namespace ElteDor.App.Views.Customers
         {
             // The clicked row button's DataContext is a CustomerListRowViewModel; a null row or
             // customer does nothing.
-            var customer = (((System.Windows.FrameworkElement)sender).DataContext as CustomerListRowViewModel)?.Customer;
+            var customer = (((FrameworkElement)sender).DataContext as CustomerListRowViewModel)?.Customer;
             if (customer == null)
             {
                 return;
@@ -63,7 +63,7 @@ namespace ElteDor.App.Views.Customers
 
         private void Delete_Click(object sender, RoutedEventArgs e)
         {
-            var customer = (((System.Windows.FrameworkElement)sender).DataContext as CustomerListRowViewModel)?.Customer;
+            var customer = (((FrameworkElement)sender).DataContext as CustomerListRowViewModel)?.Customer;
             if (customer == null)
             {
                 return;

@@ -23,7 +23,7 @@ namespace ElteDor.App.Views.PanicDiagnosis
         {
             // The clicked button's DataContext is expected to be the row's SmcSensorCode; any
             // other sender is ignored.
-            if (!(((System.Windows.FrameworkElement)sender).DataContext is SmcSensorCode code))
+            if (!(((FrameworkElement)sender).DataContext is SmcSensorCode code))
             {
                 return;
             }

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using ElteDor.Core.Services;
 namespace ElteDor.App.Views.SystemScreens
 {
     public partial class UserCreateWindow : Window
@@ -28,7 +29,7 @@ namespace ElteDor.App.Views.SystemScreens
                 return;
             }
             // Minimum 6 characters, counted as UTF-16 code units; the password is kept untrimmed.
-            if (string.IsNullOrEmpty(PasswordBoxControl.Password) || PasswordBoxControl.Password.Length < 6)
+            if (string.IsNullOrEmpty(PasswordBoxControl.Password) || PasswordBoxControl.Password.Length < AuthService.MinPasswordLength)
             {
                 ShowError("Mật khẩu phải có ít nhất 6 ký tự.");
                 return;

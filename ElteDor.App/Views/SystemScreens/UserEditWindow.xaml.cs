@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using ElteDor.Core.Domain;
+using ElteDor.Core.Services;
 
 namespace ElteDor.App.Views.SystemScreens
 {
@@ -48,7 +49,7 @@ namespace ElteDor.App.Views.SystemScreens
 
             string newPassword = NewPasswordBoxControl.Password;
             // Empty means keep the current password; otherwise at least 6 characters are needed.
-            if (!string.IsNullOrEmpty(newPassword) && newPassword.Length < 6)
+            if (!string.IsNullOrEmpty(newPassword) && newPassword.Length < AuthService.MinPasswordLength)
             {
                 ShowError("Mật khẩu mới phải có ít nhất 6 ký tự.");
                 return;
